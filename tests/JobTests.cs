@@ -10,13 +10,19 @@ public sealed class JobTests : PluginTest
 {
     private static readonly string[] BodyNames = ModelValidation.NativeBodyVertices.Keys.ToArray();
 
+    private static bool LabelsPatched()
+    {
+        Patches patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyRigidbody), "Update"));
+        return patches != null && patches.Owners.Contains("dorletor.pelmelix.visible_names");
+    }
+
     [Fact]
     public void StartLogsLoadedAndPatchesTheGrabLabel()
     {
         Load();
         Assert.Equal(1, Count("Pelmelix 0.1.5 loaded;"));
         Assert.Equal(1, Count("Visible grab labels: CORVALO, BRANDOLI, MIGNÀ."));
-        Assert.Contains("dorletor.pelmelix.visible_names", Harmony.GetPatchInfo(AccessTools.Method(typeof(EnemyRigidbody), "Update")).Owners);
+        Assert.True(LabelsPatched());
     }
 
     [Fact]
@@ -165,6 +171,7 @@ public sealed class JobTests : PluginTest
 
         Plugin.enabled = false;
         Frame();
+        Assert.False(LabelsPatched());
         Assert.Equal("Rugrat", ItemInfoUI.shown);
         Assert.True(Untouched(rugrat));
 
