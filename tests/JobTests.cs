@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -30,16 +32,16 @@ public sealed class JobTests : PluginTest
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
         foreach (string name in new[] { "pelmelix_body.mesh.json", "Pelmelix_BaseColor.png", "Pelmelix_Body_BaseColor.png" })
-            File.Copy(Path.Combine(System.AppContext.BaseDirectory, name), Path.Combine(folder, name));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(folder, name));
         Load();
-        typeof(PelmelixPlugin).GetField("folder", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(Plugin, folder);
+        typeof(PelmelixPlugin).GetField("folder", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Plugin, folder);
         EnemyParent rugrat = Rugrat.Spawn();
         Frame();
         Frame(14.9f);
         Assert.Equal(1, Count("Pelmelix assets unavailable; original Rugrat remains visible. Missing or oversized pelmelix_head.mesh.json"));
         Assert.True(Untouched(rugrat));
 
-        File.Copy(Path.Combine(System.AppContext.BaseDirectory, "pelmelix_head.mesh.json"), Path.Combine(folder, "pelmelix_head.mesh.json"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "pelmelix_head.mesh.json"), Path.Combine(folder, "pelmelix_head.mesh.json"));
         Frame(.2f);
         Assert.Equal(1, Count("Validated Pelmelix portrait and body geometry"));
         Assert.False(Untouched(rugrat));
