@@ -158,10 +158,10 @@ internal static class ModelValidation
                 Require(cx * cx + cy * cy + cz * cz > 1e-20, "Degenerate triangle.");
                 // The cross product dotted with the summed vertex normals must be positive, so the
                 // face winding agrees with the supplied normals.
-                double review = cx * (mesh.normals[a * 3] + mesh.normals[b * 3] + mesh.normals[c * 3])
+                double facing = cx * (mesh.normals[a * 3] + mesh.normals[b * 3] + mesh.normals[c * 3])
                     + cy * (mesh.normals[a * 3 + 1] + mesh.normals[b * 3 + 1] + mesh.normals[c * 3 + 1])
                     + cz * (mesh.normals[a * 3 + 2] + mesh.normals[b * 3 + 2] + mesh.normals[c * 3 + 2]);
-                Require(review > 0, "Triangle winding disagrees with outward normals.");
+                Require(facing > 0, "Triangle winding disagrees with outward normals.");
             }
         }
         // Each mesh may hold 10000 triangles, but the whole model is also capped at 10000.
