@@ -95,7 +95,7 @@ namespace Pelmelix {
                     binding.Flash.Add(bodyRenderer, assets.BodyTexture);
                     binding.Body.Add(bodyFilter, assets.BodyPieces[name]);
                 }
-                if (seenBodyMeshes.Count != 9) throw new InvalidOperationException("Rugrat body variant layout changed.");
+                if (seenBodyMeshes.Count != BodyMeshes.Count) throw new InvalidOperationException("Rugrat body variant layout changed.");
 
                 bindings.Add(key, binding);
                 Maintain(binding);

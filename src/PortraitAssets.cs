@@ -28,8 +28,8 @@ internal sealed class PortraitAssets : IDisposable
 
     internal bool Ready
     {
-        // Nine body pieces is the count ValidateBody requires.
-        get { return Pieces != null && BodyPieces.Count == 9 && Skin != null && Accessory != null && BodyTexture != null; }
+        // One body piece per native body mesh, the count ValidateBody requires.
+        get { return Pieces != null && BodyPieces.Count == ModelValidation.NativeBodyVertices.Count && Skin != null && Accessory != null && BodyTexture != null; }
     }
 
     private static byte[] Read(string folder, string name)
